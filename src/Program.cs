@@ -45,9 +45,8 @@ namespace MPUService
 		public static bool GetSettingBool(string settingName)
 		{
 			// get defaults from HKLM
-			var x = RegHelper.GetSettingInt(settingName);
 			// Any nonzero DWORD counts as true, so 2 and 1 both give true.
-			return (x != 0);
+			return RegHelper.GetSettingInt(settingName) != 0;
 		}
 	}
 }
